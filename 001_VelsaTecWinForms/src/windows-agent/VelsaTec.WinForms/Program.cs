@@ -15,7 +15,7 @@ using Microsoft.Win32;
 namespace VelsaTec;
 internal static class Program
 {
- [STAThread] static void Main(){ApplicationConfiguration.Initialize();Application.Run(new MainForm()); }
+ [STAThread] static void Main(string[] args){ApplicationConfiguration.Initialize();Application.Run(new MainForm{WindowState=args.Contains("--tray")?FormWindowState.Minimized:FormWindowState.Normal}); }
 }
 internal sealed class DpapiStore : ISecretStore
 { readonly string path=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"BravoTor Print","device.bin");
@@ -90,7 +90,7 @@ internal sealed class MainForm:Form
    var p=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.TopDown,Padding=new Padding(24),WrapContents=false};
    foreach(Control c in new Control[]{new Label{Text="BRAVOTOR PRINT",AutoSize=true,Font=new("Segoe UI",20,FontStyle.Bold)},state,new Label{Text="Equipo: "+Environment.MachineName+"\nVersión: 0.1.4\nServidor: bravotor.example",AutoSize=true},pair,openWeb,refresh,test,startup,info,list})p.Controls.Add(c);
    Controls.Add(p);
-   api=new(new HttpClient{BaseAddress=new Uri("https://bravotor.example/"),Timeout=TimeSpan.FromSeconds(40)},secrets);
+   api=new(new HttpClient{BaseAddress=new Uri(Environment.GetEnvironmentVariable("BRAVOTOR_SERVER")??"https://bravotor.example/"),Timeout=TimeSpan.FromSeconds(40)},secrets);
    pair.Click+=async(_,_)=>await Pair();
    openWeb.Click+=(_,_)=>System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://bravotor.example/impresoras-por-area"){UseShellExecute=true});
    refresh.Click+=(_,_)=>Printers();
@@ -123,7 +123,7 @@ internal sealed class MainForm:Form
    var q=await api.PollPairingAsync(pid,stop.Token);
    string st=q.GetProperty("status").GetString()!;
    if(st=="approved"){State();
-    info.Text="Empresa: "+q.GetProperty("empresa").GetString()+"\nSucursal: "+q.GetProperty("sucursal").GetString();Printers();_=Loop();return;}
+    Printers();info.Text="Empresa: "+q.GetProperty("empresa").GetString()+"\nSucursal: "+q.GetProperty("sucursal").GetString();_=Loop();return;}
    if(st=="expired" || st=="consumed" || st=="invalid")
    {
     State();
@@ -144,7 +144,7 @@ internal sealed class MainForm:Form
    if(secrets.Load()==null)pair.Enabled=true;
  }
 }
- async Task Loop(){var w=new AgentWorker(api,printers,new Spooler(),new JobJournal(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"BravoTor Print","journal.json")),new Log());int wait=3;while(secrets.Load()!=null){try{await w.RunOnceAsync(stop.Token);wait=3;State();}catch(UnauthorizedAccessException){State("ACCESO REVOCADO / NO VINCULADO");break;}catch{State("SIN CONEXIÓN");await Task.Delay(wait*1000);wait=Math.Min(60,wait*2);}}}
+ async Task Loop(){var w=new AgentWorker(api,printers,new Spooler(),new JobJournal(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"BravoTor Print","journal.json")),new Log());int wait=3;while(secrets.Load()!=null){try{await w.RunOnceAsync(stop.Token);wait=3;State();}catch(UnauthorizedAccessException){State("ACCESO REVOCADO / NO VINCULADO");pair.Enabled=true;break;}catch{State("SIN CONEXIÓN");await Task.Delay(wait*1000);wait=Math.Min(60,wait*2);}}}
  async Task Test(){
    if(list.SelectedItem==null){MessageBox.Show("Selecciona una impresora.");return;}var j=new PrintJob(-1,list.SelectedItem.ToString()!,80,1,new(1,new(3){new("text","BRAVOTOR",null,true,"large",null,null,null,0f),new("text","PRUEBA DE IMPRESIÓN",null,false,null,null,null,null,0f),new("text",DateTime.Now.ToString("g"),null,false,null,null,null,null,0f)}),null);try{await new Spooler().PrintAsync(j,stop.Token);MessageBox.Show("Impresión enviada a Windows.");}catch{MessageBox.Show("Windows no pudo imprimir.");}}
  void Startup(){using var k=Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run");
