@@ -3,7 +3,9 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 
-var app = WebApplication.Create(args);
+var builder = WebApplication.CreateBuilder(args);
+builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
+var app = builder.Build();
 var gate = new object();
 var pairings = new Dictionary<string, Pairing>();
 var tokens = new HashSet<string>();
