@@ -21,7 +21,7 @@ public sealed class AgentWorker{
             var renewal=RenewAsync(job,renewStop.Token);
             Exception? spoolError=null;
             try{await Task.Run(()=>spooler.PrintAsync(job,ct),ct);}catch(Exception e){spoolError=e;}finally{renewStop.Cancel();}
-            try{await renewal;}catch(OperationCanceledException) when(renewStop.IsCancellationRequested){}
+            try{await renewal;}catch(OperationCanceledException) when(renewStop.IsCancellationRequested){}catch(HttpRequestException){}
             if(spoolError!=null){await api.AckAsync(job,false,"SPOOLER_ERROR",ct);log.Error("SPOOLER_ERROR",job.Id.ToString());return;}
             journal.Save(job,true);await api.AckAsync(job,true,null,ct);log.Info("PRINTED",job.Id.ToString());
         }catch(ObsoleteAttemptException){log.Error("PRINT_ATTEMPT_REJECTED",job.Id.ToString());}

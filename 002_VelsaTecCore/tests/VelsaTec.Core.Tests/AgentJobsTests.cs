@@ -68,6 +68,17 @@ public sealed class AgentJobsTests : IDisposable
     }
 
     [Fact]
+    public async Task A_failed_renewal_heartbeat_does_not_lose_a_finished_print()
+    {
+        var beats = 0;
+        server.Status = p => p.EndsWith("heartbeat") && Interlocked.Increment(ref beats) > 1 ? HttpStatusCode.InternalServerError : HttpStatusCode.OK;
+        spooler.Work = () => Task.Delay(200);
+        await Worker(TimeSpan.FromMilliseconds(20)).RunOnceAsync(default);
+        Assert.Contains("\"status\":\"printed\"", Ack);
+        Assert.True(journal.Completed(7));
+    }
+
+    [Fact]
     public async Task A_spooler_failure_is_acked_as_error_and_logged()
     {
         spooler.Work = () => throw new InvalidOperationException("PRINTER_UNAVAILABLE");

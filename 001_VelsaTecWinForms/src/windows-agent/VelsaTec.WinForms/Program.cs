@@ -96,7 +96,7 @@ internal sealed class MainForm:Form
    refresh.Click+=(_,_)=>Printers();
    test.Click+=async(_,_)=>await Test();
    startup.CheckedChanged+=(_,_)=>Startup();
-   tray.DoubleClick+=(_,_)=>Show();
+   tray.DoubleClick+=(_,_)=>{Show();WindowState=FormWindowState.Normal;};
    Resize+=(_,_)=>{if(WindowState==FormWindowState.Minimized)Hide();};
    FormClosing+=(_,e)=>{if(e.CloseReason==CloseReason.UserClosing){e.Cancel=true;Hide();}};
    Printers();State();if(secrets.Load()!=null)_=Loop();else _=Pair();
