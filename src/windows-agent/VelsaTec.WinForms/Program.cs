@@ -34,7 +34,7 @@ internal sealed class Spooler : ISpooler
     ct.ThrowIfCancellationRequested();
     using System.Drawing.Printing.PrintDocument doc=new(); doc.PrinterSettings.PrinterName=job.Printer;
     if(!doc.PrinterSettings.IsValid) throw new InvalidOperationException("PRINTER_UNAVAILABLE");
-    const float mm=1/0.254f; PageSettings settings=doc.DefaultPageSettings;
+    const float mm=CustomerReceiptLayout.Mm; PageSettings settings=doc.DefaultPageSettings;
     settings.Margins=new Margins(0,0,0,0);
     settings.Landscape=false;
     settings.PaperSize=new PaperSize("BravoTor customer",(int)Math.Round(job.Width*mm),1100);
